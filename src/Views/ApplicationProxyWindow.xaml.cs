@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Automation.Peers;
@@ -69,7 +68,7 @@ internal partial class ApplicationProxyWindow
         }
         catch (Exception exception) when (exception is IOException or
             UnauthorizedAccessException or CryptographicException or
-            System.ComponentModel.Win32Exception or OperationCanceledException or
+            Win32Exception or OperationCanceledException or
             InvalidOperationException or TimeoutException)
         {
             SetStatus(Localizer.Get("windows_app_proxy_stopped"));

@@ -1,7 +1,5 @@
-using System.Security;
 using System.Windows;
 using PriroLin.Desktop.Services;
-using PriroLin.Desktop.Services.Text;
 using PriroLin.Desktop.Views;
 using WpfApplication = System.Windows.Application;
 
