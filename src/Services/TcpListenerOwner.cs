@@ -16,11 +16,11 @@ public static class TcpListenerOwner
 
     internal static bool IsOwnedBy(int port, int processId, bool allowWildcard)
     {
-        const int ErrorInsufficientBuffer = 122, AfInet = 2, TableClass = 3;
+        const int ErrorInsufficientBuffer = 122, AfInet = 2, TcpTableOwnerPidListener = 3;
         int size = 0;
         // This first call, with a zero size, only reports the buffer size needed.
         var result = GetExtendedTcpTable(
-            IntPtr.Zero, ref size, false, AfInet, TableClass, 0);
+            IntPtr.Zero, ref size, false, AfInet, TcpTableOwnerPidListener, 0);
         switch (result)
         {
             case 0 or ErrorInsufficientBuffer:
@@ -32,7 +32,7 @@ public static class TcpListenerOwner
                     try
                     {
                         result = GetExtendedTcpTable(
-                            buffer, ref size, false, AfInet, TableClass, 0);
+                            buffer, ref size, false, AfInet, TcpTableOwnerPidListener, 0);
                         if (result == ErrorInsufficientBuffer) continue;
                         if (result != 0) throw new Win32Exception((int)result);
                         var count = Marshal.ReadInt32(buffer);
