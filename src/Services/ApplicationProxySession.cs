@@ -45,7 +45,7 @@ internal static class ApplicationProxySession
 
     private static async Task<FileStream> StageVerifiedCoreAsync(string executable,CancellationToken cancellation)
     {
-        (Stream source,string expected)=await Task.Run(BinaryIntegrity.Shared.OpenVerifiedXray,cancellation);
+        (Stream source,string expected)=await Task.Run(BinaryIntegrity.Shared.OpenEmbeddedXray,cancellation);
         await using(source)
         await using(FileStream copy=new(executable,FileMode.CreateNew,FileAccess.Write,FileShare.None))
             await source.CopyToAsync(copy,cancellation);

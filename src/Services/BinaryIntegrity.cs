@@ -14,7 +14,7 @@ internal sealed class BinaryIntegrity
     /// Returns the decompressed stream with the expected hash. Nothing is verified here, so the
     /// caller must hash the content and dispose the stream.
     /// </summary>
-    internal (Stream Content, string Sha256) OpenVerifiedXray()
+    internal (Stream Content, string Sha256) OpenEmbeddedXray()
     {
         var resource = typeof(BinaryIntegrity).Assembly
                            .GetManifestResourceStream("PriroLin.AppProxy.xray.exe.gz")

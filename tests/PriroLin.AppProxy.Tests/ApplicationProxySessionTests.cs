@@ -18,7 +18,7 @@ public sealed class ApplicationProxySessionTests
         var failure = await Assert.ThrowsAsync<IOException>(() =>
             ApplicationProxySession.RunAsync(1080, (_, _) => ready = true, CancellationToken.None));
 
-        Assert.Equal(nameof(BinaryIntegrity.OpenVerifiedXray), failure.TargetSite?.Name);
+        Assert.Equal(nameof(BinaryIntegrity.OpenEmbeddedXray), failure.TargetSite?.Name);
         Assert.False(ready);
         Assert.Empty(Stages().Except(before));
     }
