@@ -23,8 +23,7 @@ internal static class ApplicationProxySession
             {
                 // The verified copy stays open with FileShare.Read while the core runs, so no one
                 // can open the checked file for writing between hashing and execution.
-                FileStream staged=await StageVerifiedCoreAsync(executable,cancellation);
-                await using(staged)
+                await using(FileStream staged=await StageVerifiedCoreAsync(executable,cancellation))
                 {
                     cancellation.ThrowIfCancellationRequested();
                     await RunCoreAsync(staged.Name,config,port,password,onReady,cancellation);
